@@ -1,10 +1,5 @@
-// Mod-loader stand-in: the BepInEx attributes, plugin base, config file and log source that the
-// plug-in uses, and the two HarmonyX calls it makes, as extension members on Lib.Harmony's Harmony.
-using System;
-using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
-using System.Linq;
+// Mod-loader stand-in: the BepInEx parts that the plug-in uses, and its two HarmonyX calls over Lib.Harmony.
+using static System.Globalization.CultureInfo;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
@@ -14,10 +9,7 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    public class BepInPlugin(string GUID, string Name, string Version) : Attribute
-    {
-        public string GUID = GUID, Name = Name;
-    }
+    public class BepInPlugin(string GUID, string Name, string Version) : Attribute { public string GUID = GUID, Name = Name; }
 
     public class BepInProcess(string ProcessName) : Attribute;
 
@@ -27,10 +19,7 @@ namespace BepInEx
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
     }
 
-    public static class Paths
-    {
-        public static string ConfigPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-    }
+    public static class Paths { public static string ConfigPath => Path.GetFullPath("BepInEx/config"); }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -39,7 +28,7 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
+            var info = GetType().GetCustomAttribute<BepInPlugin>();
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
             Logger = new ManualLogSource(info.Name);
         }
@@ -51,7 +40,7 @@ namespace BepInEx
         {
             public static Harmony CreateAndPatchAll(Assembly assembly, string harmonyInstanceId)
             {
-                Harmony created = new Harmony(harmonyInstanceId);
+                var created = new Harmony(harmonyInstanceId);
                 created.PatchAll(assembly);
                 return created;
             }
@@ -65,55 +54,39 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile(string path)
     {
-        private readonly Dictionary<string, object> _entries = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> _entries = new();
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        // Binding a key again gives the same entry. A key missing from the file is written with its default.
+        // A key bound again gives the same entry; a missing key is written with its default.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             if (_entries.TryGetValue(section + key, out object bound)) return (ConfigEntry<T>)bound;
-            List<string> lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+            List<string> lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : [];
             int start = lines.IndexOf("[" + section + "]");
             string text = lines.Skip(start + 1).TakeWhile(line => start >= 0 && !line.StartsWith("["))
                 .Select(line => line.Split('=', 2)).LastOrDefault(pair => pair.Length == 2 && pair[0].Trim() == key)?[1].Trim();
             if (text == null)
             {
                 if (start < 0) lines.Add("[" + section + "]");
-                string value = Convert.ToString(defaultValue, CultureInfo.InvariantCulture).Replace("\\", "\\\\").Replace("\n", "\\n");
-                lines.Insert(start < 0 ? lines.Count : start + 1, key + " = " + value);
+                string written = Convert.ToString(defaultValue, InvariantCulture).Replace("\\", "\\\\").Replace("\n", "\\n");
+                lines.Insert(start < 0 ? lines.Count : start + 1, key + " = " + written);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllLines(path, lines);
             }
-            var entry = new ConfigEntry<T> { Acceptable = configDescription.AcceptableValues };
-            entry.Value = text == null ? defaultValue : (T)Convert.ChangeType(Regex.Unescape(text), typeof(T), CultureInfo.InvariantCulture);
-            _entries[section + key] = entry;
-            return entry;
+            object value = text == null ? defaultValue : Convert.ChangeType(Regex.Unescape(text), typeof(T), InvariantCulture);
+            var entry = new ConfigEntry<T> { Value = (T)(configDescription.AcceptableValues?.Clamp(value) ?? value) };
+            return (ConfigEntry<T>)(_entries[section + key] = entry);
         }
     }
 
-    public class ConfigEntry<T>
-    {
-        internal AcceptableValueBase Acceptable;
-        private T _value;
-
-        public T Value
-        {
-            get => _value;
-            set => _value = Acceptable == null ? value : (T)Acceptable.Clamp(value);
-        }
-    }
+    public class ConfigEntry<T> { public T Value; }
 
     public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-    {
-        public AcceptableValueBase AcceptableValues = acceptableValues;
-    }
+    { public AcceptableValueBase AcceptableValues = acceptableValues; }
 
-    public abstract class AcceptableValueBase
-    {
-        public abstract object Clamp(object value);
-    }
+    public abstract class AcceptableValueBase { public abstract object Clamp(object value); }
 
     public class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
     {

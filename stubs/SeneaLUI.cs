@@ -1,5 +1,4 @@
-// Working replacement of the UI mod's stock calls. Without the plug-in they see the player's own
-// inventory only: the UI mod alone knows no chests.
+// Working replacement of the UI mod's stock calls: alone, it knows only the player's own inventory.
 using System.Runtime.CompilerServices;
 
 namespace SeneaLUI.Core

@@ -1,8 +1,4 @@
-// Working replacement of the storage mod's parts that the plug-in calls: the crafting context, the
-// container search, the chest radius setting and the per-frame chest count cache.
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
+// Working replacement of the storage mod's parts that the plug-in calls.
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -11,7 +7,6 @@ namespace SmartCraftStorage.CraftingChestAccess
 {
     public static class InventoryChestPatches
     {
-        // The source is the station the local player crafts at, else the player in placement mode.
         public static bool IsCraftingOrBuildingContext(Inventory inventory, out Component source)
         {
             Player player = Player.m_localPlayer;
@@ -24,7 +19,7 @@ namespace SmartCraftStorage.CraftingChestAccess
     public static class NearbyContainers
     {
         public static IEnumerable<Container> Find(Vector3 centre, float radius, Component source) =>
-            Object.FindObjectsOfType<Container>().Where(c => Vector3.Distance(centre, c.transform.position) <= radius);
+            UnityEngine.Object.FindObjectsOfType<Container>().Where(c => Vector3.Distance(centre, c.transform.position) <= radius);
     }
 }
 
@@ -45,7 +40,6 @@ namespace SmartCraftStorage.Shared
             inventory.CountItems(name, quality, matchWorldLevel);
     }
 
-    // An entry holds only in the frame in which it was stored.
     public static class ChestCountCache
     {
         private static readonly Dictionary<(string, int, bool), (int Frame, int Total)> Entries = new();

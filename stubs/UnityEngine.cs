@@ -1,13 +1,6 @@
-// Engine stand-in: the few UnityEngine calls that the plug-in and the other stand-ins make, and
-// PlayerLoop.RunFrame, by which the host runs one frame.
-using System;
+// Engine stand-in: the UnityEngine calls made here, and PlayerLoop.RunFrame, by which the host runs a frame.
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace UnityEngine
 {
@@ -29,7 +22,7 @@ namespace UnityEngine
     {
         public GameObject(string name) { }
 
-        public Transform transform { get; } = new Transform();
+        public Transform transform { get; } = new();
 
         public T AddComponent<T>() where T : MonoBehaviour, new()
         {
@@ -42,16 +35,13 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        internal static readonly List<Component> Live = new List<Component>();
+        internal static readonly List<Component> Live = new();
 
         public GameObject gameObject;
         public Transform transform => gameObject.transform;
     }
 
-    public class Transform
-    {
-        public Vector3 position;
-    }
+    public class Transform { public Vector3 position; }
 
     public struct Vector3
     {
@@ -63,7 +53,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Component
     {
-        internal readonly List<IEnumerator> Routines = new List<IEnumerator>();
+        internal readonly List<IEnumerator> Routines = new();
 
         internal void Call(string message) =>
             GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
@@ -74,11 +64,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Time
-    {
-        public static float time;
-        public static int frameCount;
-    }
+    public static class Time { public static float time; public static int frameCount; }
 
     public class AsyncOperation
     {
@@ -92,13 +78,11 @@ namespace UnityEngine
         {
             Time.time += deltaTime;
             Time.frameCount++;
-            MonoBehaviour[] live = Object.FindObjectsOfType<MonoBehaviour>();
-            foreach (MonoBehaviour behaviour in live) behaviour.Call("Update");
-            foreach (MonoBehaviour behaviour in live)
-            {
+            var live = Object.FindObjectsOfType<MonoBehaviour>();
+            foreach (var behaviour in live) behaviour.Call("Update");
+            foreach (var behaviour in live)
                 behaviour.Routines.RemoveAll(routine =>
                     (routine.Current == null || routine.Current is AsyncOperation { isDone: true }) && !routine.MoveNext());
-            }
         }
     }
 }
@@ -109,42 +93,33 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        private static readonly HttpClient Http = new HttpClient();
+        private static readonly HttpClient Http = new();
         private string _url;
 
         public int timeout;
         public Result result;
         public string error;
-        public DownloadHandler downloadHandler = new DownloadHandler();
+        public DownloadHandler downloadHandler = new();
 
-        public static UnityWebRequest Get(string url) => new UnityWebRequest { _url = url };
+        public static UnityWebRequest Get(string url) => new() { _url = url };
 
-        public AsyncOperation SendWebRequest() => new AsyncOperation { Task = Send() };
+        public AsyncOperation SendWebRequest() => new() { Task = Send() };
 
         private async Task Send()
         {
-            // WEBREQUEST_REDIRECT=FROM=TO fetches a URL that starts with FROM from TO instead.
             string[] redirect = Environment.GetEnvironmentVariable("WEBREQUEST_REDIRECT")?.Split('=', 2);
-            string url = redirect?.Length == 2 && _url.StartsWith(redirect[0]) ? redirect[1] + _url.Substring(redirect[0].Length) : _url;
+            string url = redirect?.Length == 2 && _url.StartsWith(redirect[0]) ? redirect[1] + _url[redirect[0].Length..] : _url;
             try
             {
-                using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(timeout));
-                using HttpResponseMessage response = await Http.GetAsync(url, cancel.Token);
-                downloadHandler.text = await response.Content.ReadAsStringAsync(cancel.Token);
-                error = response.IsSuccessStatusCode ? null : "HTTP " + (int)response.StatusCode;
-                result = error == null ? Result.Success : Result.ProtocolError;
+                using HttpResponseMessage response = await Http.GetAsync(url).WaitAsync(TimeSpan.FromSeconds(timeout));
+                downloadHandler.text = await response.Content.ReadAsStringAsync();
+                (error, result) = response.IsSuccessStatusCode ? (null, Result.Success) : ("HTTP " + (int)response.StatusCode, Result.ProtocolError);
             }
-            catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException)
-            {
-                (error, result) = (e.Message, Result.ConnectionError);
-            }
+            catch (Exception e) { (error, result) = (e.Message, Result.ConnectionError); }
         }
 
         public void Dispose() { }
     }
 
-    public class DownloadHandler
-    {
-        public string text;
-    }
+    public class DownloadHandler { public string text; }
 }

@@ -1,17 +1,12 @@
-// Game stand-in: the game's inventory, player, crafting station, container and message HUD, over
-// fields that the host sets.
-using System;
-using System.Collections.Generic;
-using System.Linq;
+// Game stand-in: inventory, player, crafting station, container and message HUD, over fields the host sets.
 using UnityEngine;
 
 public class Inventory
 {
     private readonly List<(string Name, int Quality, int[] Amount)> _stacks = new();
 
-    public void AddItem(string name, int stack, int quality) => _stacks.Add((name, quality, new[] { stack }));
+    public void AddItem(string name, int stack, int quality) => _stacks.Add((name, quality, [stack]));
 
-    // Quality -1 matches any quality.
     private int[][] Matching(string name, int quality) =>
         _stacks.Where(s => s.Name == name && (quality == -1 || s.Quality == quality)).Select(s => s.Amount).ToArray();
 
@@ -34,7 +29,7 @@ public class Player : MonoBehaviour
 {
     public static Player m_localPlayer;
 
-    public Inventory m_inventory = new Inventory();
+    public Inventory m_inventory = new();
     public CraftingStation m_currentStation;
     public bool m_placementMode;
 
@@ -43,14 +38,11 @@ public class Player : MonoBehaviour
     public bool InPlacementMode() => m_placementMode;
 }
 
-public class CraftingStation : MonoBehaviour
-{
-}
+public class CraftingStation : MonoBehaviour;
 
 public class Container : MonoBehaviour
 {
-    public Inventory m_inventory = new Inventory();
-
+    public Inventory m_inventory = new();
     public Inventory GetInventory() => m_inventory;
 }
 
@@ -59,8 +51,6 @@ public class MessageHud : MonoBehaviour
     public enum MessageType { TopLeft = 1, Center = 2 }
 
     public static MessageHud instance;
-
     private void Awake() => instance = this;
-
     public void ShowMessage(MessageType type, string text) => Console.WriteLine("[" + type + "] " + text);
 }
