@@ -84,7 +84,9 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T> { public T Value; }
 
     public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-    { public AcceptableValueBase AcceptableValues = acceptableValues; }
+    {
+        public AcceptableValueBase AcceptableValues = acceptableValues;
+    }
 
     public abstract class AcceptableValueBase { public abstract object Clamp(object value); }
 
