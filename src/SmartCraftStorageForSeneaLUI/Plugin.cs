@@ -237,10 +237,10 @@ namespace SmartCraftStorageForSeneaLUI
         }
     }
 
-    [BepInPlugin("cybedex.valheim.smartcraftstorageforsenealui", "SmartCraftStorage for SeneaL UI", "1.1.0")]
+    [BepInPlugin(Guid, Name, PluginVersion.Value)]
     [BepInProcess("valheim.exe")]
-    [BepInDependency("com.zellds.smartcraftstorage", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("seneaL.valheim.ui", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(SmartCraftStorageGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(SeneaLUiGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "cybedex.valheim.smartcraftstorageforsenealui";
