@@ -42,7 +42,7 @@ namespace SmartCraftStorageForSeneaLUI
 
             // The total is own inventory plus chests, and the chest part is zero outside a
             // crafting or building context, so the count then equals the player's own stock.
-            __result = SeneaLUI.Core.Stock.Own(p.GetInventory(), name, quality) + ChestTotal(p, name, quality);
+            __result = Stock.Own(p.GetInventory(), name, quality) + ChestTotal(p, name, quality);
             return false;
         }
 
