@@ -178,7 +178,6 @@ namespace SmartCraftStorageForSeneaLUI
                 // dropped, and the highest wins. For example, values 1.0.9 and 1.2 give 1.2, which
                 // is newer than 1.1.0.
                 Version newest = Regex.Matches(json, @"""version""\s*:\s*""([^""]*)""")
-                    .Cast<Match>()
                     .Select(match => Parse(match.Groups[1].Value))
                     .Where(version => version != null)
                     .OrderByDescending(version => version)
